@@ -71,11 +71,12 @@ namespace VideoDLL.Tests
 			{
 				Assert.True(conn.IsConnected());
 			}
-			using (DVRConnection conn = Create("127.0.0.1", "user", "pwd", Port))
+			using (DVRConnection conn = Create("127.0.0.1", "~guest", "pwd", Port))
 			{
 				Assert.False(conn.Connect(100));
+				Assert.Equal(0, m_server.Available);
 			}
-			using (DVRConnection conn = Create("127.0.0.1", "~guest", "pwd", Port))
+			using (DVRConnection conn = Create("127.0.0.1", "user", "pwd", Port))
 			{
 				Assert.False(conn.Connect(100));
 			}
