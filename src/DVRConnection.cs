@@ -219,7 +219,7 @@ namespace VideoDLL
 					catch (Exception exc)
 					{
 						Exception e = exc;
-						e.ToString();
+						Trace.WriteLine(e);
 					}
 
 					if (m_ipSC == null)
@@ -301,7 +301,8 @@ namespace VideoDLL
 		/// <param name="sData">string data, converted to UTF8 and encrypted by client</param>
 		public void SendCommand(byte cCommand, string sData)
 		{
-			Connect(100);
+			if (!Connect(100))
+				return;
 
 			DVMessage dv = new DVMessage();
 			byte[] data = null;
@@ -337,7 +338,7 @@ namespace VideoDLL
 		/// </summary>
 		/// <param name="nPane">the pane</param>
 		/// <param name="nPreset">the preset</param>
-		/// <returns>the command data sent</returns>
+		/// <returns>the command data, sent only when connected</returns>
 		public string DisplayPreset(int nPane, int nPreset)
 		{
 			string sSeq = "V" + (nPane) + "C" + nPreset;
