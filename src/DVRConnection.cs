@@ -140,7 +140,7 @@ namespace VideoDLL
 		[return: MarshalAs(UnmanagedType.U1)]
 		public bool IsConnected()
 		{
-			return m_client != null && m_bConnected ? true : false;
+			return m_client != null && m_bConnected;
 		}
 
 		/// <summary>
@@ -153,7 +153,7 @@ namespace VideoDLL
 		[return: MarshalAs(UnmanagedType.U1)]
 		public bool Connect(int nMaxTime)
 		{
-			byte[] data, recv = null, buff = null;
+			byte[] data, recv = null;
 			int sended;
 			IPEndPoint sender = null;
 
@@ -200,25 +200,21 @@ namespace VideoDLL
 							for (int i = 0; i < ipa.Length; i++)
 							{
 								IPAddress ipOld = ipa[i];
-								Exception ex = null;
 
 								try
 								{
-									string s = ipOld.ToString();
 									m_client.Connect(ipOld, m_nPort);
 									m_ipSC = new IPEndPoint(ipOld, m_nPort);
 									break;
 								}
-								catch (Exception exc)
+								catch (Exception)
 								{
-									ex = exc;
 								}
 							}
 						}
 					}
-					catch (Exception exc)
+					catch (Exception e)
 					{
-						Exception e = exc;
 						Trace.WriteLine(e);
 					}
 
@@ -236,7 +232,7 @@ namespace VideoDLL
 					{
 						while (m_client.Available > 0)
 						{
-							buff = m_client.Receive(ref sender);
+							m_client.Receive(ref sender);
 						}
 						m_dwKey0 = (uint)BitConverter.ToInt32(recv, 4);
 						m_bConnected = true;
@@ -318,7 +314,7 @@ namespace VideoDLL
 				data[2] = 77;
 				data[3] = cCommand;
 
-				Buffer.BlockCopy(BitConverter.GetBytes((uint)m_dwKey0), 0, data, 4, 4);
+				Buffer.BlockCopy(BitConverter.GetBytes(m_dwKey0), 0, data, 4, 4);
 				Array.Copy(dataOut, 0, data, 8, dataOut.Length);
 				
 				m_client.Send(data, dataOut.Length + 8);
