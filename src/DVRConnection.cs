@@ -310,8 +310,8 @@ namespace VideoDLL
 
 				data = new byte[dataOut.Length + 8];
 				data[0] = (byte)'D';
-				data[1] = 66;
-				data[2] = 77;
+				data[1] = (byte)'B';
+				data[2] = (byte)'M';
 				data[3] = cCommand;
 
 				Buffer.BlockCopy(BitConverter.GetBytes(m_dwKey0), 0, data, 4, 4);
